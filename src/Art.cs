@@ -51,7 +51,7 @@ internal static class RewardsArt
     internal static string Hex(Color color) => "#" + ColorUtility.ToHtmlStringRGB(color);
 
     /// <summary>A full-panel layer that darkens toward nightfall.</summary>
-    internal static Image Night(Transform parent, float roundness)
+    internal static Image Night(Transform parent, float roundness = 1f)
     {
         // A new layer starts at the current darkness so it matches the existing layers.
         var layer = RewardsKit.Fill(parent, "Night", Rounded, new Color(0f, 0f, 0f, Mathf.Max(0f, _applied) * 0.45f));

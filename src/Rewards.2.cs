@@ -4,6 +4,15 @@ using UnityEngine;
 
 namespace Rewards
 {
+    /// <summary>The counted kinds of action; a minute needs two different ones for its variety criterion.</summary>
+    internal enum ActivityKind { Move, Jump, Attack, Block, Build, Pickup, Interact, Inventory, Chat, Eat, Craft, Sail, Steer }
+
+    /// <summary>A position without Unity types, so MinuteGate stays testable on its own.</summary>
+    internal struct Vector3Like
+    {
+        internal double X, Y, Z;
+    }
+
     /// <summary>
     /// Builds an activity window each frame. Every 60 real seconds it sends one Rewards_Minute
     /// verdict and then clears the window.

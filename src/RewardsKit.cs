@@ -70,7 +70,7 @@ namespace Rewards
         }
 
         /// <summary>Positioned and sized child widget, anchored at the parent's centre.</summary>
-        internal static RectTransform Rect(Transform parent, string name, Vector2 size, Vector2 position)
+        internal static RectTransform Rect(Transform parent, string name, Vector2 size, Vector2 position = default)
         {
             var rect = Rect(parent, name);
             // With both anchors at the centre, sizeDelta is the real size and the position is an
@@ -82,7 +82,7 @@ namespace Rewards
         }
 
         /// <summary>Stretches a rect across its parent, inset on every side.</summary>
-        internal static RectTransform Stretch(RectTransform rect, float inset)
+        internal static RectTransform Stretch(RectTransform rect, float inset = 0f)
         {
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
@@ -92,7 +92,7 @@ namespace Rewards
         }
 
         /// <summary>An Image centred on its parent, sliced when the sprite has a border.</summary>
-        internal static Image Image(Transform parent, string name, Sprite sprite, Color color, Vector2 size, Vector2 position)
+        internal static Image Image(Transform parent, string name, Sprite sprite, Color color, Vector2 size = default, Vector2 position = default)
         {
             Image image = Rect(parent, name, size, position).gameObject.AddComponent<Image>();
             image.sprite = sprite;
@@ -105,10 +105,10 @@ namespace Rewards
         }
 
         /// <summary>An Image stretched across its parent.</summary>
-        internal static Image Fill(Transform parent, string name, Sprite sprite, Color color, float inset)
+        internal static Image Fill(Transform parent, string name, Sprite sprite, Color color, float border = 0f)
         {
             Image image = Image(parent, name, sprite, color, Vector2.zero, Vector2.zero);
-            Stretch(image.rectTransform, inset);
+            Stretch(image.rectTransform, border);
             return image;
         }
 

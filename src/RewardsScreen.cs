@@ -367,20 +367,20 @@ namespace Rewards
                                                Color.clear, new Vector2(60f, 60f), Vector2.zero);
                 // Moving the glow to the first sibling draws it behind the medallion.
                 shine.transform.SetAsFirstSibling();
-                RewardsPointer pointer = coin.gameObject.AddComponent<RewardsPointer>();
-                pointer.Enter = () =>
+                RewardsPointer coinPointer = coin.gameObject.AddComponent<RewardsPointer>();
+                coinPointer.Enter = () =>
                 {
                     coin.color = Color.white;
                     shine.color = Alpha(RewardsArt.Gold, 0.22f);
                     coin.rectTransform.localScale = Vector3.one * 1.06f;
                 };
-                pointer.Exit = () =>
+                coinPointer.Exit = () =>
                 {
                     coin.color = new Color(0.88f, 0.88f, 0.88f, 1f);
                     shine.color = Color.clear;
                     coin.rectTransform.localScale = Vector3.one;
                 };
-                pointer.Click = () => CloseAction();
+                coinPointer.Click = () => CloseAction();
                 Cards.Add(coin.rectTransform);
                 return;
             }
