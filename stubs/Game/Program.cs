@@ -171,7 +171,10 @@ public static class Program
             case "click":
                 GameObject target = Find(rest) ?? Object.FindObjectsOfType<TMP_Text>()
                     .FirstOrDefault(t => t.isActiveAndEnabled && Strip(t.text).Equals(rest, StringComparison.OrdinalIgnoreCase))?.gameObject;
-                Say(target == null ? $"click: nothing named {rest}" : $"click {PathOf(target.transform)}: {(PointerInput.Click(target) ? "done" : "no response")}");
+                // A label without a handler of its own is clicked where it stands: on a sibling that takes the click.
+                bool clicked = target != null && (PointerInput.Click(target) || target.transform.parent != null
+                    && target.transform.parent.Cast<Transform>().Any(s => s != target.transform && PointerInput.Click(s.gameObject)));
+                Say(target == null ? $"click: nothing named {rest}" : $"click {PathOf(target.transform)}: {(clicked ? "done" : "no response")}");
                 return;
             case "drag":
                 GameObject dragged = Find(a[1]);

@@ -91,17 +91,9 @@ internal class ConfigSync
         pkg.Write(lockEntry?.Value ?? false);
         List<OwnConfigEntryBase> synced = entries.Where(e => e.SynchronizedConfig).ToList();
         pkg.Write(synced.Count);
-        foreach (OwnConfigEntryBase e in synced)
-        {
-            pkg.Write(Id(e));
-            pkg.Write(e.BaseConfig.GetSerializedValue());
-        }
+        synced.ForEach(e => { pkg.Write(Id(e)); pkg.Write(e.BaseConfig.GetSerializedValue()); });
         pkg.Write(customValues.Count);
-        foreach (CustomSyncedValueBase c in customValues)
-        {
-            pkg.Write(c.Identifier);
-            pkg.Write(TypeDescriptor.GetConverter(c.Type).ConvertToInvariantString(c.boxedValue) ?? "");
-        }
+        customValues.ForEach(c => { pkg.Write(c.Identifier); pkg.Write(TypeDescriptor.GetConverter(c.Type).ConvertToInvariantString(c.boxedValue) ?? ""); });
         return pkg;
     }
 
@@ -109,23 +101,13 @@ internal class ConfigSync
     {
         if (IsServer) return;
         bool locked = pkg.ReadBool();
-        serverValues.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--)
-        {
-            string id = pkg.ReadString();
-            serverValues[id] = pkg.ReadString();
-        }
         Dictionary<string, string> custom = new();
-        for (int n = pkg.ReadInt(); n > 0; n--)
+        foreach (Dictionary<string, string> values in new[] { serverValues, custom })
         {
-            string id = pkg.ReadString();
-            custom[id] = pkg.ReadString();
+            values.Clear();
+            for (int n = pkg.ReadInt(); n > 0; n--) values[pkg.ReadString()] = pkg.ReadString();
         }
-        if (!locked)
-        {
-            Restore();
-            serverValues.Clear();
-        }
+        if (!locked) Restore(false);
         List<string> took = new();
         applying = true;
         remote = true;
@@ -149,16 +131,24 @@ internal class ConfigSync
             + (took.Count > 0 ? "took " + string.Join(", ", took) : "keeping own values"));
     }
 
-    /// <summary>Puts every held local value back.</summary>
-    private void Restore()
+    /// <summary>Puts the held local values back: the entries' (and on leaving the custom values').</summary>
+    private bool Restore(bool all)
     {
+        bool held = entries.Any(e => e.LocalBaseValue != null);
         applying = true;
         foreach (OwnConfigEntryBase e in entries.Where(e => e.LocalBaseValue != null))
         {
             e.BaseConfig.BoxedValue = e.LocalBaseValue!;
             e.LocalBaseValue = null;
         }
+        foreach (CustomSyncedValueBase c in customValues.Where(c => all && c.LocalBaseValue != null))
+        {
+            c.boxedValue = c.LocalBaseValue;
+            c.LocalBaseValue = null;
+        }
         applying = false;
+        serverValues.Clear();
+        return held;
     }
 
     /// <summary>Server: note the client's versions for the peer-info check. Client: leave a server that does not fit.</summary>
@@ -167,10 +157,7 @@ internal class ConfigSync
         string other = IsServer ? "client" : "server", self = IsServer ? "this server" : "this client";
         string? why = Below(current, MinimumRequiredVersion) ? $"{other} has {Label} {current}, {self} requires {MinimumRequiredVersion} or newer"
             : Below(CurrentVersion, minimum) ? $"{other} requires {Label} {minimum} or newer, {self} has {CurrentVersion}" : null;
-        if (IsServer)
-        {
-            verdicts[rpc] = why;
-        }
+        if (IsServer) verdicts[rpc] = why;
         else if (why != null && ZNet.instance.GetPeer(rpc) is ZNetPeer peer)
         {
             Log.LogError("Disconnecting: " + why);
@@ -178,11 +165,8 @@ internal class ConfigSync
         }
     }
 
-    private static bool Below(string? version, string? minimum)
-    {
-        if (string.IsNullOrEmpty(minimum)) return false;
-        return Version.TryParse(version, out Version? v) && Version.TryParse(minimum, out Version? m) ? v < m : version != minimum;
-    }
+    private static bool Below(string? version, string? minimum) => !string.IsNullOrEmpty(minimum)
+        && (Version.TryParse(version, out Version? v) && Version.TryParse(minimum, out Version? m) ? v < m : version != minimum);
 
     internal void Connect(ZNetPeer peer)
     {
@@ -209,15 +193,8 @@ internal class ConfigSync
     {
         verdicts.Remove(peer.m_rpc);
         if (IsServer || !remote) return;
-        Restore();
-        foreach (CustomSyncedValueBase c in customValues.Where(c => c.LocalBaseValue != null))
-        {
-            c.boxedValue = c.LocalBaseValue;
-            c.LocalBaseValue = null;
-        }
-        serverValues.Clear();
         remote = false;
-        Log.LogInfo($"{Label}: left the server, own config values restored");
+        if (Restore(true)) Log.LogInfo($"{Label}: left the server, own config values restored");
     }
 }
 

@@ -120,17 +120,21 @@ public class Player : Humanoid
     {
         if (m_walk > 0f && !IsDead())
         {
-            if (TextInput.IsVisible()) System.Console.WriteLine("[Player] walking ignored: an input window is open");
+            if (TextInput.IsVisible())
+            {
+                m_walk = 0f;
+                System.Console.WriteLine("[Player] walking ignored: an input window is open");
+            }
             else
             {
                 Transform view = GameCamera.instance ? GameCamera.instance.transform : transform;
                 Vector3 dir = view.rotation * Vector3.forward;
                 dir.y = 0f;
                 transform.position += dir.normalized * Mathf.Min(1f, m_walk);
+                m_walk -= 1f;
                 m_attached = false;
                 m_standingOnShip = null;
             }
-            m_walk = TextInput.IsVisible() ? 0f : m_walk - 1f;
         }
         ZDO zdo = ZDOMan.instance?.GetZDO(m_zdoid);
         if (zdo == null) return;

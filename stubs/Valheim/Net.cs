@@ -71,7 +71,12 @@ public class ZSocket
         try
         {
             var input = new BinaryReader(m_client.GetStream());
-            while (true) received(this, input.ReadBytes(input.ReadInt32()));
+            for (int n; (n = input.ReadInt32()) >= 0;)
+            {
+                byte[] frame = input.ReadBytes(n);
+                if (frame.Length < n) break;
+                received(this, frame);
+            }
         }
         catch (Exception) { }
         received(this, null);
