@@ -16,10 +16,10 @@ sealed class GameProcess : IDisposable
     readonly List<string> _lines = new();
     int _cursor;
 
-    internal GameProcess(string side, string dir, int port, string name = "Bob", string id = "76561198000000001")
+    internal GameProcess(string side, string dir, int port, int speed = 60, string name = "Bob", string id = "76561198000000001")
     {
         ProcessStartInfo info = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), side, "--dir", dir, "--port", port.ToString(), "--speed", "60", "--name", name, "--id", id })
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), side, "--dir", dir, "--port", port.ToString(), "--speed", speed.ToString(), "--name", name, "--id", id })
             info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
@@ -99,6 +99,13 @@ sealed class GameProcess : IDisposable
     {
         try { _process.StandardInput.WriteLine("quit"); } catch (IOException) { }
         if (!_process.WaitForExit(10000)) _process.Kill(true);
+        _process.WaitForExit();
+    }
+
+    /// <summary>Ends the process at once, as a crash would: nothing is saved on the way out.</summary>
+    internal void Kill()
+    {
+        _process.Kill(true);
         _process.WaitForExit();
     }
 

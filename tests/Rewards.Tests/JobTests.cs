@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 using static Rewards.Tests.GameProcess;
 
@@ -8,18 +9,19 @@ namespace Rewards.Tests;
 public abstract class GameTests
 {
     internal const string NoPresence = "[03 - Presence]\nPresenceEnabled = false\n";
-    internal const string ActiveSecond = "walk 10|turn 100|do jump|do attack|wait 1";
+    // Two of these a second, so that every minute report (a real second at speed 60) holds a whole one.
+    internal const string ActiveBurst = "walk 10|turn 100|do jump|do attack|wait 0.4";
 
-    internal static GameProcess Server(string dir, int port)
+    internal static GameProcess Server(string dir, int port, int speed = 60)
     {
-        GameProcess server = new("server", dir, port);
+        GameProcess server = new("server", dir, port, speed);
         server.Expect("Server listening");
         return server;
     }
 
-    internal static GameProcess Client(int port, string dir = null)
+    internal static GameProcess Client(int port, string dir = null, int speed = 60)
     {
-        GameProcess client = new("client", dir ?? Folder(), port);
+        GameProcess client = new("client", dir ?? Folder(), port, speed);
         client.Expect(@"\[Player\] Bob spawned");
         client.Send("wait 0.5"); // the access button shows from the next interface frame on
         return client;
@@ -27,7 +29,7 @@ public abstract class GameTests
 
     internal static void Active(GameProcess client, int seconds)
     {
-        for (int i = 0; i < seconds; i++) client.Send(ActiveSecond.Split('|'));
+        for (int i = 0; i < seconds * 2; i++) client.Send(ActiveBurst.Split('|'));
     }
 
     /// <summary>Opens the window, reads the active minutes from its header and leaves it open.</summary>
@@ -96,24 +98,38 @@ public class ServerJobTests : GameTests
     }
 
     [Fact]
-    public void MinutesSurviveAServerRestart()
+    public void MinutesAreSavedAtShutdownAndOnLeave()
     {
+        // At speed 20 a minute takes 3 s and the 5-minute save 15 s, so only shutdown or leave saves here.
         int port = FreePort();
         string dir = Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"), (Config, NoPresence));
-        int before;
-        using (GameProcess server = Server(dir, port))
-        using (GameProcess client = Client(port))
+        int first, second;
+        using (GameProcess server = Server(dir, port, 20))
+        using (GameProcess client = Client(port, null, 20))
         {
             Active(client, 4);
-            client.Send("wait 2");
-            before = OpenMinutes(client);
-            Assert.True(before > 0, client.Output);
+            client.Send("wait 3.5"); // the last active minute has been reported
+            first = OpenMinutes(client);
+            Assert.True(first > 0, client.Output);
             server.Quit();
-            client.Expect("Disconnected from server");
         }
-        using GameProcess again = Server(dir, port);
+        using (GameProcess server = Server(dir, port, 20))
+        {
+            using (GameProcess client = Client(port, null, 20))
+            {
+                Assert.Equal(first, OpenMinutes(client));
+                client.Send("key Escape");
+                Active(client, 4);
+                client.Send("wait 3.5");
+                second = OpenMinutes(client);
+                Assert.True(second > first, client.Output);
+            }
+            server.Expect("Player Bob disconnected");
+            server.Kill();
+        }
+        using GameProcess restarted = Server(dir, port);
         using GameProcess rejoined = Client(port);
-        Assert.Equal(before, OpenMinutes(rejoined));
+        Assert.Equal(second, OpenMinutes(rejoined));
     }
 }
 
@@ -196,11 +212,17 @@ public class InterfaceJobTests : GameTests
         client.Send("click I'm here");
         client.Expect(@"click .*RW_Presence/Box/Button/Label: done");
         Assert.DoesNotContain("RW_Presence", client.Screen());
+        client.Send("key Escape");
+        Active(client, 2);
+        Assert.True(OpenMinutes(client) > 0, client.Output); // answered: time goes on
         // The next check comes a minute later; left unanswered past its 3 minutes, time stops.
-        client.Send("wait 6");
+        client.Send("wait 3");
         string paused = client.Screen();
         Assert.Contains("Main/Next: Time is paused until you answer the presence check", paused);
         Assert.Contains("RW_Presence/Box/Timer: Time paused", paused);
+        client.Send("key Escape");
+        Active(client, 2);
+        Assert.Equal(Regex.Match(paused, @"Active time: (\d+)min").Groups[1].Value, OpenMinutes(client).ToString());
     }
 
     [Fact]
@@ -236,7 +258,7 @@ public class InterfaceJobTests : GameTests
         client.Send("click >", "click >");
         string paged = client.Screen();
         Assert.Contains("Marker/Number: Level 8", paged);
-        Assert.DoesNotContain("Level 2\n", paged);
+        Assert.DoesNotContain("Marker/Number: Level 2\n", paged);
         client.Send("click Level 8", "click <");
         string selected = client.Screen();
         Assert.Contains("Detail/Title: Level 8  ·  1h 20min", selected);
