@@ -43,11 +43,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigFile.Serialize(MinValue)} to {ConfigFile.Serialize(MaxValue)}";
 }
 
-public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-{
-    public ConfigEntryBase ChangedSetting { get; } = changedSetting;
-}
-
 public abstract class ConfigEntryBase
 {
     protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
@@ -82,9 +77,8 @@ public abstract class ConfigEntryBase
 
     protected object ClampValue(object value) => Description.AcceptableValues?.Clamp(value) ?? value;
 
-    protected void OnSettingChanged(object sender)
+    protected void OnSettingChanged()
     {
-        ConfigFile.OnSettingChanged(this);
         if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
     }
 
@@ -117,7 +111,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (EqualityComparer<T>.Default.Equals(_value, value)) return;
             _value = value;
             SettingChanged?.Invoke(this, EventArgs.Empty);
-            OnSettingChanged(this);
+            OnSettingChanged();
         }
     }
 
@@ -141,7 +135,6 @@ public sealed class ConfigFile
 
     public string ConfigFilePath { get; }
     public bool SaveOnConfigSet { get; set; } = true;
-    public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -199,8 +192,6 @@ public sealed class ConfigFile
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
     }
-
-    internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
 
     // Text forms: bool as true/false, numbers in invariant culture, Vector2 as {"x":20.0,"y":72.0}.
     internal static string Serialize(object value) => value switch

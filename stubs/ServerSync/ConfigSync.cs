@@ -1,7 +1,6 @@
 // Stand-in for the ServerSync library's ConfigSync/CustomSyncedValueBase: server-owned settings over ZRpc.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -26,7 +25,6 @@ internal class ConfigSync
 
     private readonly string name;
     private readonly List<OwnConfigEntryBase> entries = new();
-    internal readonly List<CustomSyncedValueBase> customValues = new();
     private ConfigEntry<bool>? lockEntry;
     private readonly Dictionary<ZRpc, string?> verdicts = new(); // server: announced clients, null = versions fit
     private readonly Dictionary<string, string> serverValues = new();
@@ -92,8 +90,6 @@ internal class ConfigSync
         List<OwnConfigEntryBase> synced = entries.Where(e => e.SynchronizedConfig).ToList();
         pkg.Write(synced.Count);
         synced.ForEach(e => { pkg.Write(Id(e)); pkg.Write(e.BaseConfig.GetSerializedValue()); });
-        pkg.Write(customValues.Count);
-        customValues.ForEach(c => { pkg.Write(c.Identifier); pkg.Write(TypeDescriptor.GetConverter(c.Type).ConvertToInvariantString(c.boxedValue) ?? ""); });
         return pkg;
     }
 
@@ -101,13 +97,9 @@ internal class ConfigSync
     {
         if (IsServer) return;
         bool locked = pkg.ReadBool();
-        Dictionary<string, string> custom = new();
-        foreach (Dictionary<string, string> values in new[] { serverValues, custom })
-        {
-            values.Clear();
-            for (int n = pkg.ReadInt(); n > 0; n--) values[pkg.ReadString()] = pkg.ReadString();
-        }
-        if (!locked) Restore(false);
+        serverValues.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) serverValues[pkg.ReadString()] = pkg.ReadString();
+        if (!locked) Restore();
         List<string> took = new();
         applying = true;
         remote = true;
@@ -118,21 +110,13 @@ internal class ConfigSync
             SetQuietly(e.BaseConfig, text);
             took.Add(e.BaseConfig.Definition.Key + "=" + text);
         }
-        // Custom values belong to the server whatever the lock says.
-        foreach (CustomSyncedValueBase c in customValues.OrderByDescending(c => c.Priority))
-        {
-            if (!custom.TryGetValue(c.Identifier, out string? text)) continue;
-            c.LocalBaseValue ??= c.boxedValue;
-            c.boxedValue = TypeDescriptor.GetConverter(c.Type).ConvertFromInvariantString(text);
-            took.Add(c.Identifier + "=" + text);
-        }
         applying = false;
         Log.LogInfo($"{Label} config from server ({(locked ? "locked" : "unlocked")}): "
             + (took.Count > 0 ? "took " + string.Join(", ", took) : "keeping own values"));
     }
 
-    /// <summary>Puts the held local values back: the entries' (and on leaving the custom values').</summary>
-    private bool Restore(bool all)
+    /// <summary>Puts the entries' held local values back.</summary>
+    private bool Restore()
     {
         bool held = entries.Any(e => e.LocalBaseValue != null);
         applying = true;
@@ -140,11 +124,6 @@ internal class ConfigSync
         {
             e.BaseConfig.BoxedValue = e.LocalBaseValue!;
             e.LocalBaseValue = null;
-        }
-        foreach (CustomSyncedValueBase c in customValues.Where(c => all && c.LocalBaseValue != null))
-        {
-            c.boxedValue = c.LocalBaseValue;
-            c.LocalBaseValue = null;
         }
         applying = false;
         serverValues.Clear();
@@ -194,39 +173,24 @@ internal class ConfigSync
         verdicts.Remove(peer.m_rpc);
         if (IsServer || !remote) return;
         remote = false;
-        if (Restore(true)) Log.LogInfo($"{Label}: left the server, own config values restored");
+        if (Restore()) Log.LogInfo($"{Label}: left the server, own config values restored");
     }
 }
 
+/// <summary>
+/// The base of the fragment's CustomSyncedValue&lt;T&gt;: the owning side writes the value, a client on a
+/// server's data holds its own aside. The plug-in creates none, so no custom value travels.
+/// </summary>
 internal abstract class CustomSyncedValueBase
 {
     public object? LocalBaseValue;
-    internal readonly string Identifier;
-    internal readonly Type Type;
-    internal readonly int Priority;
-    internal object? boxedValue;
     private readonly ConfigSync configSync;
 
-    protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
-    {
-        this.configSync = configSync;
-        Identifier = identifier;
-        Type = type;
-        Priority = priority;
-        configSync.customValues.Add(this);
-    }
+    protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority) => this.configSync = configSync;
 
     protected bool localIsOwner => !configSync.remote;
 
-    public object? BoxedValue
-    {
-        get => boxedValue;
-        set
-        {
-            boxedValue = value;
-            configSync.Changed(null);
-        }
-    }
+    public object? BoxedValue { get; set; }
 }
 
 [HarmonyPatch(typeof(ZNet), "OnNewConnection")]

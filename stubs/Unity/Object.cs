@@ -80,7 +80,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => _comps.OfType<T>().FirstOrDefault(c => c is Object o && !o._dead)!;
-        public Component GetComponent(Type type) => _comps.FirstOrDefault(c => !c._dead && type.IsInstanceOfType(c))!;
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) is not null;
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
@@ -130,7 +129,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string methodName, float time) => Engine.Schedule(this, methodName, time, -1);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Schedule(this, methodName, time, repeatRate);
         public void CancelInvoke() => Engine.Invokes.RemoveAll(i => i.Target == this);
     }

@@ -54,7 +54,6 @@ public class ZSocket
     }
 
     public string GetHostName() => m_hostName;
-    public bool IsConnected() => m_client.Connected;
 
     public void Send(ZPackage pkg)
     {

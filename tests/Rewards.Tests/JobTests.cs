@@ -9,6 +9,7 @@ namespace Rewards.Tests;
 public abstract class GameTests
 {
     internal const string NoPresence = "[03 - Presence]\nPresenceEnabled = false\n";
+    internal const string OneLevel = "[1]\nMinutes = 60\nItems = Wood:1\n";
     // Two of these a second, so that every minute report (a real second at speed 60) holds a whole one.
     internal const string ActiveBurst = "walk 10|turn 100|do jump|do attack|wait 0.4";
 
@@ -86,7 +87,7 @@ public class ServerJobTests : GameTests
     public void AdminCommandsNeedTheAdminList()
     {
         int port = FreePort();
-        using GameProcess server = Server(Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"), (Config, NoPresence)), port);
+        using GameProcess server = Server(Folder((Levels, OneLevel), (Config, NoPresence)), port);
         using GameProcess client = Client(port);
         client.Send("console rewards_add Bob 30");
         client.Expect("You are not allowed to use rewards commands.");
@@ -102,7 +103,7 @@ public class ServerJobTests : GameTests
     {
         // At speed 20 a minute takes 3 s and the 5-minute save 15 s, so only shutdown or leave saves here.
         int port = FreePort();
-        string dir = Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"), (Config, NoPresence));
+        string dir = Folder((Levels, OneLevel), (Config, NoPresence));
         int first, second;
         using (GameProcess server = Server(dir, port, 20))
         using (GameProcess client = Client(port, null, 20))
@@ -201,7 +202,7 @@ public class InterfaceJobTests : GameTests
     public void PresenceCheckIsAnsweredOrPausesTime()
     {
         int port = FreePort();
-        using GameProcess server = Server(Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"), (Config, Presence)), port);
+        using GameProcess server = Server(Folder((Levels, OneLevel), (Config, Presence)), port);
         using GameProcess client = Client(port);
         client.Send("wait 2");
         Assert.Contains("RW_AccessButton/Badge/Count: !", client.Screen());
@@ -229,7 +230,7 @@ public class InterfaceJobTests : GameTests
     public void PresenceCheckIsOffWhenDisabled()
     {
         int port = FreePort();
-        using GameProcess server = Server(Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"), (Config, Presence + "PresenceEnabled = false\n")), port);
+        using GameProcess server = Server(Folder((Levels, OneLevel), (Config, Presence + "PresenceEnabled = false\n")), port);
         using GameProcess client = Client(port);
         client.Send("wait 3");
         string screen = client.Screen();
@@ -301,7 +302,7 @@ public class SyncJobTests : GameTests
         {
             int port = FreePort();
             string dir = Folder((Config, "[02 - Activity]\nActivityMinCriteria = 1\n"));
-            using GameProcess server = Server(Folder((Levels, "[1]\nMinutes = 60\nItems = Wood:1\n"),
+            using GameProcess server = Server(Folder((Levels, OneLevel),
                 (Config, NoPresence + $"[01 - General]\nLockConfiguration = {(locked ? "true" : "false")}\n[02 - Activity]\nActivityMinCriteria = 4\n")), port);
             using GameProcess client = Client(port, dir);
             Assert.Matches(locked ? "config from server \\(locked\\): took .*ActivityMinCriteria=4" : "config from server \\(unlocked\\)", client.Output);
