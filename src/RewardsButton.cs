@@ -154,7 +154,7 @@ namespace Rewards
                     : lit && _pressed ? "va_button_pressed" : lit ? "va_button_hover" : "va_button") ?? _plate.sprite;
             // Tick only runs from Hud.Update, so with no Hud or an inactive button the final state
             // is applied at once and the button leaves Moving.
-            if (snap || !Hud.instance || !isActiveAndEnabled) { _sweepStart = -1; Apply(1); Moving.Remove(this); }
+            if (snap || !Hud.instance || !isActiveAndEnabled) { Apply(1); Moving.Remove(this); }
             else Moving.Add(this);
         }
 

@@ -36,6 +36,7 @@ static class RewardsClient
         // Queued grants are dropped without delivery; the acknowledgement is only sent from
         // Deliver, so none of these were acknowledged.
         Incoming.Clear();
+        Delivered.Clear();
         Changed?.Invoke();
     }
 
@@ -105,6 +106,8 @@ static class RewardsClient
     static float _readySince = -1f;
     const float DeliveryDelay = 3f;
     static readonly List<(long Id, List<GrantItem> Items)> Incoming = new List<(long, List<GrantItem>)>();
+    // Ids delivered in this session, so a resend that crossed the acknowledgement is not delivered again.
+    static readonly HashSet<long> Delivered = new HashSet<long>();
 
     // True while attempting to claim. Blocks duplicate clicks until the server has
     // processed the claim and returned a fresh state.
@@ -188,6 +191,7 @@ static class RewardsClient
             (long id, List<GrantItem> items) = Incoming[0];
             if (!HasSpace(player, items)) break; // retried on a later Tick
             Incoming.RemoveAt(0);
+            Delivered.Add(id);
             Deliver(player, id, items);
         }
     }
@@ -236,8 +240,8 @@ static class RewardsClient
     static void RPC_Grant(ZRpc rpc, long id, ZPackage pkg)
     {
         List<GrantItem> items = RewardsRpc.ReadItems(pkg);
-        // The server resends until we acknowledge, so never queue the same id twice.
-        if (Incoming.Exists(i => i.Id == id)) return;
+        // The server resends until we acknowledge, so never queue the same id twice or deliver it again.
+        if (Delivered.Contains(id) || Incoming.Exists(i => i.Id == id)) return;
         Incoming.Add((id, items));
         // Tries delivery right away instead of waiting for the next Tick.
         Tick();

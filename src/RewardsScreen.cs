@@ -244,9 +244,10 @@ namespace Rewards
                                                   Vector2.zero, Vector2.zero).rectTransform;
             rect.anchorMin = new Vector2(0f, anchor.y);
             rect.anchorMax = new Vector2(1f, anchor.y);
-            // Pivot y matches the anchor, so each 220-unit band grows inward from its edge; zero
-            // width in sizeDelta makes it span the full width between the anchors.
-            rect.pivot = new Vector2(0.5f, anchor.y);
+            // Pivot y matches the anchor, so each 220-unit band grows inward from its edge; a turned
+            // band takes the opposite pivot, so the turn swings it back inside. Zero width in
+            // sizeDelta makes it span the full width between the anchors.
+            rect.pivot = new Vector2(0.5f, rotation == 0f ? anchor.y : 1f - anchor.y);
             rect.sizeDelta = new Vector2(0f, 220f);
             rect.localRotation = Quaternion.Euler(0f, 0f, rotation);
         }

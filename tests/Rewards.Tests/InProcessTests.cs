@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static Rewards.Tests.GameProcess;
 
@@ -44,5 +47,38 @@ public class InProcessTests
         server.Expect("Player .* disconnected");
         Assert.DoesNotContain("Player Old", server.Output);
         ZNet.instance.Shutdown();
+    }
+
+    [Fact]
+    public void GrantSentAgainAfterDeliveryIsNotDeliveredTwice()
+    {
+        new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        Player player = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        MethodInfo grant = typeof(RewardsClient).GetMethod("RPC_Grant", BindingFlags.NonPublic | BindingFlags.Static)!;
+        ZPackage pkg = new();
+        RewardsRpc.WriteItems(pkg, new List<GrantItem> { new() { Prefab = "Wood", Amount = 5 } });
+        RewardsClient.Tick();
+        Thread.Sleep(3100);
+        for (int i = 0; i < 2; i++) grant.Invoke(null, new object[] { null!, 7L, new ZPackage(pkg.GetArray()) });
+        Assert.Equal(5, player.GetInventory().GetAllItems().Sum(i => i.m_stack));
+        UnityEngine.Object.Destroy(player.gameObject);
+    }
+
+    [Fact]
+    public void ButtonHiddenMidSweepComesBackWithoutTheStreak()
+    {
+        Hud hud = new GameObject("Hud").AddComponent<Hud>();
+        Engine.RunFrame();
+        RewardsButton button = RewardsButton.Create(new GameObject("Panel").transform, "Claim", 200, 48, () => { });
+        var sweep = (UnityEngine.UI.Image)typeof(RewardsButton).GetField("_sweep", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(button)!;
+        button.OnPointerEnter(new PointerEventData());
+        Thread.Sleep(100);
+        Engine.RunFrame();
+        RewardsButton.Tick();
+        Assert.True(sweep.color.a > 0);
+        button.gameObject.SetActive(false);
+        button.gameObject.SetActive(true);
+        Assert.Equal(0f, sweep.color.a);
+        UnityEngine.Object.Destroy(hud.gameObject);
     }
 }
