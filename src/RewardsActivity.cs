@@ -121,7 +121,7 @@ namespace Rewards
                           !RewardsClient.TimeLocked;
             // Reset keeps _lastInput, so idle time carries across windows.
             Window.Reset();
-            RewardsRpc.ToServer("Rewards_Minute", active);
+            RewardsRpc.ToServer(RewardsRpc.Minute, active);
         }
     }
 

@@ -42,11 +42,11 @@ static class RewardsClient
 
     internal static void Register(ZRpc rpc)
     {
-        rpc.Register<string>("Rewards_Levels", RPC_Levels);
-        rpc.Register<ZPackage>("Rewards_State", RPC_State);
-        rpc.Register<long, int>("Rewards_Presence", RPC_Presence);
-        rpc.Register<long, ZPackage>("Rewards_Grant", RPC_Grant);
-        rpc.Register<string>("Rewards_Message", RPC_Message);
+        rpc.Register<string>(RewardsRpc.Levels, RPC_Levels);
+        rpc.Register<ZPackage>(RewardsRpc.State, RPC_State);
+        rpc.Register<long, int>(RewardsRpc.Presence, RPC_Presence);
+        rpc.Register<long, ZPackage>(RewardsRpc.Grant, RPC_Grant);
+        rpc.Register<string>(RewardsRpc.Message, RPC_Message);
     }
 
     internal static int Unlocked => RewardProgress.Unlocked(State, Levels);
@@ -156,14 +156,14 @@ static class RewardsClient
         _claiming = true;
         // Sends the index being claimed; the server refuses it unless it still equals the stored
         // ClaimedLevel, so a stale click cannot claim twice.
-        RewardsRpc.ToServer("Rewards_Claim", State.ClaimedLevel);
+        RewardsRpc.ToServer(RewardsRpc.Claim, State.ClaimedLevel);
     }
 
     internal static void AnswerPresence()
     {
         long? token = PresenceToken;
         if (!token.HasValue) return;
-        RewardsRpc.ToServer("Rewards_PresenceAck", token.Value);
+        RewardsRpc.ToServer(RewardsRpc.PresenceAck, token.Value);
         // Cleared after sending so one presence request is answered only once.
         PresenceToken = null;
         Changed?.Invoke();
@@ -283,6 +283,6 @@ static class RewardsClient
         }
         RewardsAudio.PlayReward();
         // Acknowledged only after every item is added, so the server keeps resending until then.
-        RewardsRpc.ToServer("Rewards_GrantAck", id);
+        RewardsRpc.ToServer(RewardsRpc.GrantAck, id);
     }
 }
