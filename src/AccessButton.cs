@@ -31,7 +31,7 @@ internal static class RewardsAccessButton
     private static readonly Color BadgeGreen = new(0.30f, 0.78f, 0.50f);
     private static readonly Color BadgeAlert = new(0.86f, 0.33f, 0.16f);
     private static Image _glow;
-    private static Image _badgeBody;
+    private static Image _badgeRing;
     private static RectTransform _badge;
     private static TMPro.TMP_Text _badgeText;
     private static bool _warned;
@@ -94,10 +94,10 @@ internal static class RewardsAccessButton
         var shadow = RewardsKit.Image(_badge, "Shadow", RewardsArt.Rounded, new Color(0f, 0f, 0f, 0.6f), new Vector2(23f, 23f), new Vector2(0f, -1f));
         shadow.pixelsPerUnitMultiplier = 1.7f;
 
-        _badgeBody = RewardsKit.Image(_badge, "Ring", RewardsArt.Rounded, BadgeGreen, new Vector2(BadgeSize, BadgeSize));
-        _badgeBody.pixelsPerUnitMultiplier = 2f;
-        var cup = RewardsKit.Image(_badge, "Body", RewardsArt.Rounded, new Color(0.07f, 0.055f, 0.04f), new Vector2(16f, 16f));
-        cup.pixelsPerUnitMultiplier = 2.5f;
+        _badgeRing = RewardsKit.Image(_badge, "Ring", RewardsArt.Rounded, BadgeGreen, new Vector2(BadgeSize, BadgeSize));
+        _badgeRing.pixelsPerUnitMultiplier = 2f;
+        var body = RewardsKit.Image(_badge, "Body", RewardsArt.Rounded, new Color(0.07f, 0.055f, 0.04f), new Vector2(16f, 16f));
+        body.pixelsPerUnitMultiplier = 2.5f;
 
         // The text box is 26 wide, wider than the 20 badge, so "99+" fits on one line.
         _badgeText = RewardsKit.Text(_badge, "Count", "", 11f, RewardsArt.Parchment, TMPro.TextAlignmentOptions.Center, new Vector2(26f, BadgeSize), new Vector2(0f, 0.5f));
@@ -153,7 +153,7 @@ internal static class RewardsAccessButton
         // connected.
         bool shown = Player.m_localPlayer != null && !Hud.IsUserHidden() && RewardsClient.Connected;
         if (_button.gameObject.activeSelf != shown) _button.gameObject.SetActive(shown);
-        if (!shown || _badge == null || _glow == null || _badgeBody == null || _badgeText == null) return;
+        if (!shown || _badge == null || _glow == null || _badgeRing == null || _badgeText == null) return;
 
         // An alert overrides the count, which is ignored while a presence token is set.
         bool alert = RewardsClient.PresenceToken.HasValue;
@@ -167,7 +167,7 @@ internal static class RewardsAccessButton
         if (_badgeText.text != text) _badgeText.text = text;
         _badgeText.fontSize = text.Length > 2 ? 8f : text.Length > 1 ? 10f : 11f;
 
-        _badgeBody.color = alert ? BadgeAlert : BadgeGreen;
+        _badgeRing.color = alert ? BadgeAlert : BadgeGreen;
         // The pulse runs from 0 to 1 with a period of about 1.05 s, on unscaled time. Glow alpha
         // runs from 0.25 to 0.6 and badge scale from 1 to 1.08.
         float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 6f);
@@ -191,7 +191,7 @@ internal static class RewardsAccessButton
         _button = null;
         _glow = null;
         _badge = null;
-        _badgeBody = null;
+        _badgeRing = null;
         _badgeText = null;
     }
 }

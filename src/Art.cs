@@ -20,7 +20,7 @@ internal static class RewardsArt
     internal static readonly Color GoldDim = new(Gold.r * 0.63f, Gold.g * 0.61f, Gold.b * 0.66f);
     internal static readonly Color Parchment = new(0.96f, 0.90f, 0.78f);
     internal static readonly Color Grey = new(0.70f, 0.64f, 0.55f);
-    internal static readonly Color Refund = new(0.98f, 0.42f, 0.33f);
+    internal static readonly Color Warning = new(0.98f, 0.42f, 0.33f);
     internal static readonly Color Locked = new(0.32f, 0.29f, 0.26f);
 
     internal static Sprite Glow;

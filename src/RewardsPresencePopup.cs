@@ -100,7 +100,7 @@ namespace Rewards
                 // Once the deadline passes the timer shows the paused text, and the modal stays up
                 // while the token remains.
                 _timer.text = RewardsText.L("$rw_presence_paused");
-                _timer.color = RewardsArt.Refund;
+                _timer.color = RewardsArt.Warning;
             }
         }
 

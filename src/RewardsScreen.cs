@@ -252,7 +252,7 @@ namespace Rewards
             rect.localRotation = Quaternion.Euler(0f, 0f, rotation);
         }
 
-        // A product panel: shadowed stone body with an ornate frame, or an
+        // A card: shadowed stone body with an ornate frame, or an
         // iron frame, gold-dim border and corners when no ornament is available.
         internal RectTransform Card(string name, Vector2 anchor, Vector2 size, Vector2 position)
         {

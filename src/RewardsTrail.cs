@@ -61,12 +61,12 @@ internal sealed class RewardsTrail
             t.anchorMin = new(tick / Height, 0f); t.anchorMax = new(tick / Height, 1f);
             t.sizeDelta = new(1, 0);
         }
-        Image porcelain = RewardsKit.Fill(inner, "Fill", RewardsArt.Rounded, RewardsArt.Gold);
-        porcelain.pixelsPerUnitMultiplier = 5f;
-        _fill = porcelain.rectTransform;
+        Image fill = RewardsKit.Fill(inner, "Fill", RewardsArt.Rounded, RewardsArt.Gold);
+        fill.pixelsPerUnitMultiplier = 5f;
+        _fill = fill.rectTransform;
         _fill.anchorMax = new(0, 1);
-        RewardsKit.Fill(porcelain.transform, "Ember", RewardsArt.Fade, new(1, 0.55f, 0.15f, 0.35f));
-        RewardsKit.Fill(porcelain.transform, "Sheen", RewardsArt.Sheen, new(1, 1, 1, 0.45f));
+        RewardsKit.Fill(fill.transform, "Ember", RewardsArt.Fade, new(1, 0.55f, 0.15f, 0.35f));
+        RewardsKit.Fill(fill.transform, "Sheen", RewardsArt.Sheen, new(1, 1, 1, 0.45f));
         _shine = RewardsKit.Image(inner, "Shine", RewardsArt.Fade, new(1, 1, 1, 0.5f), new(70, 40)).rectTransform;
         _shine.anchorMin = _shine.anchorMax = new(0f, 0.5f);
         _tip = RewardsKit.Rect(inner, "Tip", new(10, 10));
@@ -132,7 +132,7 @@ internal sealed class RewardsTrail
             m.Ready = ready;
             m.Frame.color = level == selected ? RewardsArt.Parchment : reached ? RewardsArt.Gold : RewardsArt.Iron;
             m.Body.color = claimed ? RewardsArt.GoldDim :
-                ready ? RewardsArt.Gold : bossLocked ? RewardsArt.Refund * new Color(0.6f, 0.6f, 0.6f) :
+                ready ? RewardsArt.Gold : bossLocked ? RewardsArt.Warning * new Color(0.6f, 0.6f, 0.6f) :
                 new Color(0.08f, 0.06f, 0.045f, 1f);
 
             m.Icon.sprite = RewardsFormat.Icon(r);
@@ -143,7 +143,7 @@ internal sealed class RewardsTrail
             string time = RewardsFormat.Time(r.Minutes);
             if (claimed) time = time + "\n" + RewardsText.L("$rw_claimed");
             else if (bossLocked)
-                time += "\n<color=" + RewardsArt.Hex(RewardsArt.Refund) + ">" +
+                time += "\n<color=" + RewardsArt.Hex(RewardsArt.Warning) + ">" +
                         RewardsFormat.BossName(r.RequiredKey) + "</color>";
             m.Label.text = time;
         }

@@ -140,7 +140,7 @@ internal static class RewardsWindow
         RewardLevel next = RewardsClient.Next;
         // Paused takes precedence over every other status.
         if (RewardsClient.Paused)
-            _next.text = "<color=" + RewardsArt.Hex(RewardsArt.Refund) + ">" + RewardsText.L("$rw_paused") + "</color>";
+            _next.text = "<color=" + RewardsArt.Hex(RewardsArt.Warning) + ">" + RewardsText.L("$rw_paused") + "</color>";
         else if (next == null)
             _next.text = RewardsText.L("$rw_all_done");
         else if (state.ActiveMinutes >= next.Minutes)
