@@ -80,7 +80,7 @@ namespace Rewards
                 _shownToken = RewardsClient.PresenceToken;
                 // 280 - 75 - 24 = 181, so the button's x falls in ±181 and stays 24 units inside
                 // each side. Its y range, -140 to 10, keeps it below the hint.
-                const float halfW = RewardsPresencePopup.Width / 2f - RewardsPresencePopup.ButtonWidth / 2f - 24f;
+                const float halfW = Width / 2f - ButtonWidth / 2f - 24f;
                 ((RectTransform)_button.transform).anchoredPosition = new Vector2(UnityEngine.Random.Range(-halfW, halfW), UnityEngine.Random.Range(-140f, 10f));
             }
 

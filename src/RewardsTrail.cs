@@ -99,12 +99,11 @@ internal sealed class RewardsTrail
             Image hover = RewardsKit.Image(m.Root, "Hit", null, new(0, 0, 0, 0), new(80, 130));
             hover.raycastTarget = true;
             RewardsPointer pointer = hover.gameObject.AddComponent<RewardsPointer>();
-            Marker captured = m;
-            pointer.Enter = () => captured.Root.localScale = Vector3.one * 1.08f;
-            pointer.Exit = () => captured.Root.localScale = Vector3.one;
+            pointer.Enter = () => m.Root.localScale = Vector3.one * 1.08f;
+            pointer.Exit = () => m.Root.localScale = Vector3.one;
             // Index is read at click time, so a click follows whatever level Show last put here;
             // hidden slots hold -1 and ignore it.
-            pointer.Click = () => { if (captured.Index >= 0) select(captured.Index); };
+            pointer.Click = () => { if (m.Index >= 0) select(m.Index); };
             _markers[i] = m;
         }
     }
